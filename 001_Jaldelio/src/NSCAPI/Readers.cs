@@ -3,6 +3,13 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 namespace Jaldelio.NSCAPI
 {
+    [Guid("7C8953B7-A2FD-431e-A50A-9C64BC570A8A")]
+    public interface IReaders
+    {
+        bool EnableEvents { set; get; }
+        Reader FindByName(String name);
+    }
+
     [ClassInterface(ClassInterfaceType.AutoDual)]
     [Guid("8F7C921F-686B-4f3b-866A-A41CDFC2282E")]
     [ComVisible(true)]
