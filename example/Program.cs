@@ -1,25 +1,43 @@
 using System;
+using Jaldelio.NCardOSAPI;
 using Jaldelio.NSCAPI;
 using Jaldelio.SmartOSAPI;
 
-// Runs a few card commands against the card in "Virtual PCD 00 00" (stubs/start puts one there).
-SmartCardManager manager = new SmartCardManager();
-Reader reader = manager.Readers.FindByName("Virtual PCD 00 00");
-reader.WaitForSmartCardInserted(10000);
-SmartCard card = reader.Connect();
-Console.WriteLine("ATR " + Convert.ToHexString(card.ATR) + ", protocol T" + (card.Protocol - 1));
+namespace Jaldelio.Example
+{
+    /// <summary>
+    /// Runs a few card commands against the card in "Virtual PCD 00 00" (stubs/start puts one there).
+    /// </summary>
+    public class Program
+    {
+        public static void Main()
+        {
+            SmartCardManager manager = new SmartCardManager();
+            Reader reader = manager.Readers.FindByName("Virtual PCD 00 00");
+            reader.WaitForSmartCardInserted(10000);
+            SmartCard card = reader.Connect();
+            Console.WriteLine("ATR " + Convert.ToHexString(card.ATR) + ", protocol T" + (card.Protocol - 1));
 
-SmartOSK1 k1 = new SmartOSK1(card);
-Console.WriteLine("Verify PIN 1: " + k1.VerifyPIN(SmartOSK1.PIN, "12345678").SW1SW2.ToString("X4"));
-byte[] written = new byte[200];
-new Random().NextBytes(written);
-Console.WriteLine("Write 200 bytes: " + k1.UpdateBinary(0, 0, written).SW1SW2.ToString("X4"));
-byte[] read = k1.ReadBinary(0, 0, 200).DATA;
-Console.WriteLine("Read back " + read.Length + " bytes, the same: " + read.AsSpan().SequenceEqual(written));
+            SmartOSK1 k1 = new SmartOSK1(card);
+            Console.WriteLine("Format: " + k1.Format("0123456789").SW1SW2.ToString("X4"));
+            Console.WriteLine("Verify PIN 1: " + k1.VerifyPIN(SmartOSK1.PIN, "12345678").SW1SW2.ToString("X4"));
+            byte[] written = new byte[200];
+            new Random().NextBytes(written);
+            Console.WriteLine("Write 200 bytes: " + k1.UpdateBinary(0, 0, written).SW1SW2.ToString("X4"));
+            byte[] read = k1.ReadBinary(0, 0, 200).DATA;
+            Console.WriteLine("Read back " + read.Length + " bytes, the same: " + read.AsSpan().SequenceEqual(written));
 
-SmartOSKW kw = new SmartOSKW(card);
-kw.SetBalance(1000);
-kw.IncreaseBalance(250);
-Console.WriteLine("Balance after 1000 set and 250 added: " + kw.GetBalanceAsLong());
-card.Disconnect(0);
-manager.Dispose();
+            SmartOSKW kw = new SmartOSKW(card);
+            kw.SetBalance(1000);
+            kw.IncreaseBalance(250);
+            Console.WriteLine("Balance after 1000 set and 250 added: " + kw.GetBalanceAsLong());
+
+            CardOS os = new CardOS(card);
+            Console.WriteLine("Select 3F002F01: " + os.SelectFile(0x08, "3F002F01").SW1SW2.ToString("X4"));
+            os.UpdateBinary((short)0, (short)0, System.Text.Encoding.ASCII.GetBytes("Hello, card"));
+            Console.WriteLine("Read back: " + System.Text.Encoding.ASCII.GetString(os.ReadBinary(11)));
+            card.Disconnect(0);
+            manager.Dispose();
+        }
+    }
+}

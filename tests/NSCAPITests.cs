@@ -10,9 +10,12 @@ using Xunit;
 
 namespace Jaldelio.Tests
 {
-    public class NSCAPITests : IDisposable
+    /// <summary>
+    /// The tests' own SmartCardManager, released after each test.
+    /// </summary>
+    public abstract class CardTests : IDisposable
     {
-        private SmartCardManager _manager = new SmartCardManager();
+        protected SmartCardManager _manager = new SmartCardManager();
 
         public void Dispose()
         {
@@ -22,13 +25,16 @@ namespace Jaldelio.Tests
         /// <summary>
         /// The card that stubs/start puts in "Virtual PCD 00 00".
         /// </summary>
-        internal static SmartCard Connect(SmartCardManager manager)
+        protected SmartCard Connect()
         {
-            Reader reader = manager.Readers.FindByName("Virtual PCD 00 00");
+            Reader reader = _manager.Readers.FindByName("Virtual PCD 00 00");
             Assert.Equal(0, reader.WaitForSmartCardInserted(30000));
             return reader.Connect();
         }
+    }
 
+    public class NSCAPITests : CardTests
+    {
         [Fact]
         public void ReaderIsFoundByItsNameOnly()
         {
@@ -39,7 +45,7 @@ namespace Jaldelio.Tests
         [Fact]
         public void ConnectedCardAnswersACommand()
         {
-            SmartCard card = Connect(_manager);
+            SmartCard card = Connect();
             Assert.Same(card, card.Reader.SmartCard);
             Assert.Equal(new byte[] { 0x3B, 0x80, 0x01, 0x81 }, card.ATR);
             Assert.Equal(2, card.Protocol);
@@ -54,7 +60,7 @@ namespace Jaldelio.Tests
         [Fact]
         public void SendControlThrowsTheReadersCode()
         {
-            SmartCard card = Connect(_manager);
+            SmartCard card = Connect();
             PCSCException e = Assert.Throws<PCSCException>(() => card.SendControl(0x42000001, new byte[] { 1 }));
             Assert.Equal(unchecked((int)0x8010001F), e.ErrorCode);
         }

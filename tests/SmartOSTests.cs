@@ -5,9 +5,8 @@ using Xunit;
 
 namespace Jaldelio.Tests
 {
-    public class SmartOSTests : IDisposable
+    public class SmartOSTests : CardTests
     {
-        private SmartCardManager _manager = new SmartCardManager();
         private SmartOSKW _os;
 
         /// <summary>
@@ -15,13 +14,8 @@ namespace Jaldelio.Tests
         /// </summary>
         public SmartOSTests()
         {
-            _os = new SmartOSKW(NSCAPITests.Connect(_manager));
+            _os = new SmartOSKW(Connect());
             Assert.True(_os.Format("0123456789").Success);
-        }
-
-        public void Dispose()
-        {
-            _manager.Dispose();
         }
 
         [Fact]
