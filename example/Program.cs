@@ -1,12 +1,14 @@
 using System;
 using Jaldelio.NCardOSAPI;
 using Jaldelio.NSCAPI;
+using Jaldelio.NSLE4442API;
 using Jaldelio.SmartOSAPI;
 
 namespace Jaldelio.Example
 {
     /// <summary>
-    /// Runs a few card commands against the card in "Virtual PCD 00 00" (stubs/start puts one there).
+    /// Runs a few card commands against the card in "Virtual PCD 00 00" (stubs/start puts one there),
+    /// and an SLE4442 in "Virtual PCD 00 01" (through the SLE4442Lib stand-in).
     /// </summary>
     public class Program
     {
@@ -37,6 +39,13 @@ namespace Jaldelio.Example
             os.UpdateBinary((short)0, (short)0, System.Text.Encoding.ASCII.GetBytes("Hello, card"));
             Console.WriteLine("Read back: " + System.Text.Encoding.ASCII.GetString(os.ReadBinary(11)));
             card.Disconnect(0);
+
+            SLE4442 memoryCard = new SLE4442();
+            Console.WriteLine("SLE4442 connect: " + memoryCard.Connect(manager.Readers.FindByName("Virtual PCD 00 01")));
+            Console.WriteLine("Verify PIN FF FF FF: " + memoryCard.VerifyPIN(new byte[] { 0xFF, 0xFF, 0xFF }));
+            Console.WriteLine("Write 3 bytes at 32: " + memoryCard.UpdateMainMemory(new byte[] { 1, 2, 3 }, 32, 3));
+            Console.WriteLine("Read back: " + Convert.ToHexString(memoryCard.ReadMainMemory(32, 3)));
+            memoryCard.Disconnect();
             manager.Dispose();
         }
     }

@@ -100,7 +100,7 @@ namespace Jaldelio.NCardOSAPI
             ResponseAPDU reply = null;
             for (int offset = 0; offset < toWrite.Length; offset += 128)
             {
-                int address = ((hi << 8) | low) + offset;
+                int address = (((byte)hi << 8) | (byte)low) + offset;
                 reply = UpdateBinary((byte)(address >> 8), (byte)address, toWrite, (Int16)offset, (byte)Math.Min(128, toWrite.Length - offset));
                 if (!reply.Success) return reply;
             }
