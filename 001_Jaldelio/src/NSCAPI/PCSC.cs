@@ -18,6 +18,7 @@ namespace Jaldelio.NSCAPI
         public const int SCARD_PROTOCOL_T1 = 2;
         public const int SCARD_STATE_PRESENT = 0x20;
         public const int SCARD_E_TIMEOUT = unchecked((int)0x8010000A);
+        public const int SCARD_E_NO_READERS_AVAILABLE = unchecked((int)0x8010002E);
 
         [StructLayout(LayoutKind.Sequential, Size = 80)]
         public struct ReaderState
@@ -128,6 +129,8 @@ namespace Jaldelio.NSCAPI
         /// </summary>
         public static int WaitFor(IntPtr context, string[] readers, bool present, int timeout)
         {
+            // pcsc-lite answers a wait on no reader at once, so the loop below would never end.
+            if (readers.Length == 0) return SCARD_E_NO_READERS_AVAILABLE;
             ReaderState[] states = new ReaderState[readers.Length];
             for (int i = 0; i < readers.Length; i++)
             {
