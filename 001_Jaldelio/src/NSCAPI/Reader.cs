@@ -113,9 +113,9 @@ namespace Jaldelio.NSCAPI
             {
                 if (value && !_events)
                 {
-                    _events = true;
                     _eventContext = PCSC.Establish();
                     bool present = IsSmartCardPresent;
+                    _events = true;
                     _watch = new System.Threading.Thread(() => Watch(present));
                     _watch.IsBackground = true;
                     _watch.Start();
