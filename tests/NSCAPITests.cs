@@ -81,9 +81,14 @@ namespace Jaldelio.Tests
         {
             Reader reader = _manager.Readers.FindByName("Virtual PCD 00 01");
             Reader insertedIn = null;
+            int insertions = 0;
             ManualResetEventSlim inserted = new ManualResetEventSlim(), removed = new ManualResetEventSlim();
-            _manager.Readers.OnSmartCardInserted += r => { insertedIn = r; inserted.Set(); };
+            _manager.Readers.OnSmartCardInserted += r => { insertedIn = r; Interlocked.Increment(ref insertions); };
             reader.OnSmartCardRemoved += r => removed.Set();
+            _manager.Readers.EnableEvents = true;
+            // A handler added while events are on, then events off and on: each handler runs once.
+            _manager.Readers.OnSmartCardInserted += r => inserted.Set();
+            _manager.Readers.EnableEvents = false;
             _manager.Readers.EnableEvents = true;
             Process card = Process.Start("dotnet", Path.Combine(AppContext.BaseDirectory, "VirtualCard.dll") + " 35964");
             try
@@ -98,6 +103,7 @@ namespace Jaldelio.Tests
             }
             Assert.Equal(0, reader.WaitForSmartCardRemoved(30000));
             Assert.True(removed.Wait(5000));
+            Assert.Equal(1, insertions);
             _manager.Readers.EnableEvents = false;
         }
     }

@@ -106,16 +106,19 @@ namespace Jaldelio.NSLE4442API
 		public int GetPINRetryCounter()
 		{
 			byte passwordCounter = 0;
-			// The native result is ignored, so a failed call returns 0, the same as no tries left.
-			SLE4442Direct.GetPINRetryCounter(ref passwordCounter);
+			// A failed call throws its code, as the reads do, rather than return 0 as if no tries
+			// were left.
+			int ret = SLE4442Direct.GetPINRetryCounter(ref passwordCounter);
+			if (ret != 0) throw new PCSCException(ret);
 			return passwordCounter;
 		}
 
 		public int GetCardType()
 		{
 			byte cardType = 0;
-			// The native result is ignored here too; a failed call returns 0.
-			SLE4442Direct.GetCardType(ref cardType);
+			// A failed call throws its code here too.
+			int ret = SLE4442Direct.GetCardType(ref cardType);
+			if (ret != 0) throw new PCSCException(ret);
 			return cardType;
 		}
 

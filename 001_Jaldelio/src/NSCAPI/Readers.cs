@@ -22,6 +22,7 @@ namespace Jaldelio.NSCAPI
         private List<Reader> _readers;
         private bool _enableEvents;
         private SmartCardInsertedEventHandler _onSmartCardInserted;
+        private SmartCardInsertedEventHandler _attachedHandler;
 
         internal Readers()
         {
@@ -152,6 +153,7 @@ namespace Jaldelio.NSCAPI
                 if (!_enableEvents && value)
                 {
                     _enableEvents = value;
+                    _attachedHandler = _onSmartCardInserted;
                     foreach (Reader reader in _readers)
                     {
                         // The handler is read at enable time only: handlers added to this
@@ -168,12 +170,12 @@ namespace Jaldelio.NSCAPI
                 {
                     foreach (Reader reader in _readers)
                     {
-                        // Each reader stops raising before the shared handler is detached from it;
-                        // the flag is cleared only after every reader is done.
+                        // Each reader stops raising before the handler attached at enable time is
+                        // detached from it; the flag is cleared only after every reader is done.
                         reader.EnableEvents = false;
-                        if (_onSmartCardInserted != null )
+                        if (_attachedHandler != null )
                         {
-                            reader.OnSmartCardInserted -= _onSmartCardInserted;
+                            reader.OnSmartCardInserted -= _attachedHandler;
                         }
                     }
                     _enableEvents = value;
