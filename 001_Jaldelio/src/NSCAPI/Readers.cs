@@ -159,9 +159,9 @@ namespace Jaldelio.NSCAPI
                         // The handler is read at enable time only: handlers added to this
                         // collection later are not passed to readers until events are switched off
                         // and on again.
-                        if (_onSmartCardInserted != null)
+                        if (_attachedHandler != null)
                         {
-                            reader.OnSmartCardInserted += _onSmartCardInserted;
+                            reader.OnSmartCardInserted += _attachedHandler;
                         }
                         reader.EnableEvents = true;
                     }
