@@ -36,7 +36,7 @@ namespace Jaldelio.Example
 
             CardOS os = new CardOS(card);
             Console.WriteLine("Select 3F002F01: " + os.SelectFile(0x08, "3F002F01").SW1SW2.ToString("X4"));
-            os.UpdateBinary((short)0, (short)0, System.Text.Encoding.ASCII.GetBytes("Hello, card"));
+            os.UpdateBinary(0, 0, System.Text.Encoding.ASCII.GetBytes("Hello, card"));
             Console.WriteLine("Read back: " + System.Text.Encoding.ASCII.GetString(os.ReadBinary(11)));
             card.Disconnect(0);
 
